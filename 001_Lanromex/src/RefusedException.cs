@@ -1,0 +1,9 @@
+using System;
+namespace Lanromex;
+public sealed class RefusedException: Exception
+{
+    /// <summary>
+    /// Get-only, so only a constructor can set it.
+    /// </summary>
+    public Refusal Reason { get; }
+}
