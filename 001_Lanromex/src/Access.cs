@@ -72,8 +72,3 @@ public abstract record Response
 
     private sealed record UnconfirmedResponse : Response;
 }
-
-public sealed class RefusedException : Exception
-{
-    public Refusal Reason { get; }
-}

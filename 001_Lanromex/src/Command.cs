@@ -9,6 +9,7 @@ public enum Command
     Move,
     Mkdir,
     Delete,
+    Cmis,
 }
 
 /// <summary>

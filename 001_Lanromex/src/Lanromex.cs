@@ -7,7 +7,6 @@
  * not. DmsEndpoint parses and normalizes DMS service URLs and decides which request paths an
  * endpoint covers.
  */
-using Lorvibex.Gateway;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;

@@ -204,3 +204,6 @@ public sealed record LanromexSettings(TokenSettings Tokens, IdentitySettings Ide
     /// </summary>
     private sealed record Endpoint(string? Url, string? Auth, bool? Writable);
 }
+
+/// <summary>A settings file the gateway cannot run from.</summary>
+public sealed class LanromexSettingsException(string message, Exception? inner = null) : Exception(message, inner);

@@ -4,8 +4,6 @@
  */
 namespace Lanromex;
 
-public enum Command { List, Metadata, Read, Write, Move, Trash, Purge, Mkdir, Restore, Delete }
-
 public static class CommandExtensions
 {
     /// <summary>Whether the command moves, makes or deletes items.</summary>

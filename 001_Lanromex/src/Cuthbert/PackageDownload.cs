@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-namespace Cuthbert;
+namespace Lanromex;
 public static class PackageDownload
 {
     public const String LorvibexProfileUsage = "1.3.6.1.4.1.311.97.979459534.235188540.103261973.570605684";
