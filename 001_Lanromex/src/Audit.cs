@@ -19,6 +19,9 @@ public enum ChangeStage
     Unconfirmed,
 }
 
+/// <summary>One audit entry as it is written: its event id, its level and its text.</summary>
+public sealed record AuditEvent(int Id, AuditLevel Level, string Message);
+
 public interface IAuditLog
 {
     void Record(AuditRecord record);

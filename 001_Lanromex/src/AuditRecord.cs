@@ -11,4 +11,6 @@ public sealed record AuditRecord(
     Exception? Error,
     string? Destination = null,
     ChangeStage? Change = null,
-    string? RequestId = null);
+    string? RequestId = null,
+    string? Action = null,
+    int? Status = null);

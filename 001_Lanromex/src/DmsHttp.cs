@@ -23,7 +23,7 @@ public sealed class DmsHttp : IDmsRequests
     /// </summary>
     public static SocketsHttpHandler Handler(DmsAuth auth) => new()
     {
-        Credentials = auth == DmsAuth.Kerberos ? CredentialCache.DefaultCredentials : null,
+        Credentials = auth == DmsAuth.Negotiate ? CredentialCache.DefaultCredentials : null,
         PreAuthenticate = false,
         AllowAutoRedirect = false,
         UseProxy = false,
@@ -51,7 +51,7 @@ public sealed class DmsHttp : IDmsRequests
 
         // With 100-continue the server can answer the Kerberos challenge before the file is
         // streamed, rather than after a full upload on the unauthenticated attempt.
-        if (message is { File: not null, Auth: DmsAuth.Kerberos })
+        if (message is { File: not null, Auth: DmsAuth.Negotiate })
         {
             request.Headers.ExpectContinue = true;
         }
