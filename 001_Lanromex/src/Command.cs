@@ -43,4 +43,13 @@ public enum Refusal
     TrashNameTooLong,
     PathNotLoggable,
     NameTakenUnseen,
+    UrlMalformed,
+    CmisActionGiven,
+    DmsNotAllowed,
+    ActionNotAllowed,
+    DmsNotWritable,
+    FormFieldNotAllowed,
+    QueryNotAllowed,
+    AuthorizationNotAllowed,
+    AuthorizationMissing,
 }

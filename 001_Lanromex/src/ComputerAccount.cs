@@ -10,7 +10,8 @@ public sealed record ComputerAccount(
     string Sid,
     string DnsHostName,
     int? UserAccountControl,
-    IReadOnlyCollection<string> MayDelegate)
+    IReadOnlyCollection<string> MayDelegate,
+    bool IsUser = false)
 {
     /// <summary>
     /// Whether the object is a domain controller: a server trust account, or a read-only one

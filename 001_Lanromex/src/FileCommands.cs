@@ -29,7 +29,7 @@ public sealed class FileCommands : IFileCommands
         try
         {
             files.CreateFolder(folder, cancellationToken);
-            return new(folder, Created: true);
+            return new(folder, Changed: true);
         }
         catch (ItemExistsException taken)
         {
@@ -39,7 +39,7 @@ public sealed class FileCommands : IFileCommands
             if (seen is { IsDirectory: true, IsLink: false })
             {
                 // What the caller asked for is here: the same as creating it, except that nothing was.
-                return new(folder, Created: false);
+                return new(folder, Changed: false);
             }
 
             throw Taken(seen, taken);
@@ -158,7 +158,7 @@ public sealed class FileCommands : IFileCommands
                 levels.MoveNext();
                 // The share's own directory and nothing about it, ever: kind and access say which tile to show.
                 entries.Add(new(share.ToString(), IsDirectory: true, Size: null, Modified: null,
-                    IsWritable: allowlist.IsWritable(share) ? true : null));
+                    Writable: allowlist.IsWritable(share) ? true : null));
             }
             catch (Exception error) when (IsNotAccessible(error))
             {
@@ -239,7 +239,7 @@ public sealed class FileCommands : IFileCommands
         {
             if (OutOfTime())
             {
-                return new(entries, Truncated: true);
+                return new(entries, Incomplete: true);
             }
 
             // Only below the directory the caller asked about is one that cannot be listed skipped.
@@ -260,7 +260,7 @@ public sealed class FileCommands : IFileCommands
                 // non-matches.
                 if (++scanned > limits.MaxScanned || OutOfTime())
                 {
-                    return new(entries, Truncated: true);
+                    return new(entries, Incomplete: true);
                 }
 
                 var item = cursor.Current;
@@ -279,7 +279,7 @@ public sealed class FileCommands : IFileCommands
                     // MaxFound matches is not truncated by this check.
                     if (entries.Count == limits.MaxFound || (length += path!.ToString().Length) > limits.MaxPathChars)
                     {
-                        return new(entries, Truncated: true);
+                        return new(entries, Incomplete: true);
                     }
 
                     entries.Add(ToEntry(path, item));
@@ -333,10 +333,10 @@ public sealed class FileCommands : IFileCommands
 
             if (entries.Count == limits.MaxFound || (length += path.ToString().Length) > limits.MaxPathChars)
             {
-                return new(entries, Truncated: true);
+                return new(entries, Incomplete: true);
             }
 
-            entries.Add(new(path.ToString(), hit.IsDirectory, hit.Size, hit.Modified, IsWritable: null));
+            entries.Add(new(path.ToString(), hit.IsDirectory, hit.Size, hit.Modified, Writable: null));
         }
 
         // Trash rows and skipped rows count too: any 51st row from the index marks it truncated.
@@ -349,7 +349,7 @@ public sealed class FileCommands : IFileCommands
     private static SharePath? Served(SharePath folder, DirectoryItem item) => item.IsLink ? null : folder.Child(item.Name);
 
     private static Entry ToEntry(SharePath path, DirectoryItem item)
-        => new(path.ToString(), item.IsDirectory, item.Size, item.Modified, IsWritable: null);
+        => new(path.ToString(), item.IsDirectory, item.Size, item.Modified, Writable: null);
 
     private static bool IsNotAccessible(Exception error) => error
         is UnauthorizedAccessException

@@ -30,4 +30,12 @@ public interface IMachine
     ServiceStart StartService();
     void DeleteService();
     ComputerAccount FindComputer(string name);
+    /// <summary>
+    /// The account a service principal name is registered to; null when none is.
+    /// </summary>
+    ComputerAccount? FindServiceAccount(string servicePrincipalName);
+    /// <summary>
+    /// The name DNS resolves a host name to; a SocketException when it resolves none.
+    /// </summary>
+    string CanonicalHostName(string host);
 }

@@ -23,4 +23,5 @@ public interface IUserSession : IDisposable
     Sid User { get; }
     IReadOnlySet<Sid> Groups { get; }
     T Run<T>(Func<T> action);
+    Task<T> RunAsync<T>(Func<Task<T>> action);
 }

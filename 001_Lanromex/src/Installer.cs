@@ -134,7 +134,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         UpdateTaskSetup.Register(machine, updates, settingsFile, request.FromInstaller, note, output);
         // the come-in in a confirmation box, where the package request is going to ask for it (19.3.12): from here
         // on there is no console to write it to
-        InstallReport.Write(output, settingsFile, machine, interactive: !request.FromInstaller);
+        InstallReport.Write(output, settingsFile, machine, askDirectory: !request.FromInstaller);
         return 0;
     }
 

@@ -44,7 +44,7 @@ public sealed record ReleaseManifest(GatewayVersion Version, DateOnly Date, stri
             JsonElement root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
                 return (null, "it is not a JSON object");
-            if (!GatewayVersion.TryParse(Text(root, "version"), out GatewayVersion? version))
+            if (!GatewayVersion.TryParse(Text(root, "version"), out GatewayVersion version))
                 return (null, "its version is not major.minor.patch");
             if (!DateOnly.TryParseExact(Text(root, "date"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateOnly date))
                 return (null, "its date is not a date (yyyy-MM-dd)");

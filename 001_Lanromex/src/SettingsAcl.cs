@@ -34,3 +34,9 @@ public static class SettingsAcl
     private static bool IsTrusted(string sid)
         => LocalTrust.ControlsTheMachine(sid) || sid == TrustedInstaller;
 }
+
+/// <summary>The access mask of an entry that grants nothing.</summary>
+public static class SettingsFolderRights
+{
+    public const int None = 0;
+}

@@ -4,16 +4,19 @@ namespace Lanromex;
 /// the network, and the content index knows it under that folder.</summary>
 public sealed class ShareMounts(IReadOnlyDictionary<SharePath, string> folders)
 {
+    /// <summary>The local folder the share is mounted at, or null when it is reached over the network.</summary>
+    public string? LocalFolder(SharePath share) => folders.TryGetValue(share.Root, out var folder) ? folder : null;
+
     /// <summary>The path the operating system opens for a place in a share: below the share's local folder where it has one,
     /// its network path otherwise.</summary>
     public string LocalPath(SharePath path) =>
-        folders.TryGetValue(path.Root, out var folder)
+        LocalFolder(path) is { } folder
             ? path.Segments.Aggregate(folder, (parent, name) => parent.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar + name)
             : path.ToString();
 
     /// <summary>The content index's scope for a folder in a share.</summary>
     public IndexScope ToIndexScope(SharePath scope) =>
-        folders.TryGetValue(scope.Root, out var folder)
+        LocalFolder(scope) is not null
             ? new IndexScope(scope, null, LocalPath(scope).Replace('\\', '/'))
             : new IndexScope(scope, scope.Server, string.Join('/', [scope.Server, scope.Share, .. scope.Segments]));
 

@@ -57,7 +57,7 @@ public static class PackageDownload
         }
         // Must equal the manifest's version exactly. Being higher than the installed one is not
         // enough.
-        if (!GatewayVersion.TryParse(package.ProductVersion, out GatewayVersion? version) || version != named)
+        if (!GatewayVersion.TryParse(package.ProductVersion, out GatewayVersion version) || version != named)
         {
             return $"Its version is {package.ProductVersion ?? "missing"}, not the {named} the download host names.";
         }
