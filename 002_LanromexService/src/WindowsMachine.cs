@@ -281,6 +281,8 @@ internal sealed class WindowsMachine : IMachine
         return new(false, null);
     }
 
+    public void StopService() => ServiceControl("stop", ServiceName);
+
     public void DeleteService() => ServiceControl("delete", ServiceName);
 
     /// <summary>The read the delegation setting is made on.</summary>
