@@ -12,6 +12,7 @@ using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using System.ComponentModel.DataAnnotations;
+using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Http.Headers;
@@ -72,6 +73,58 @@ namespace Lanromex
         internal TimeSpan ContentResultMargin { get; init; }
 
         internal long MaxAnswerBytes { get; init; }
+
+        /// <summary>
+        /// Runs one command frame through the pipeline and answers it. A file or a DMS reply goes to
+        /// the frame's own upload ticket, which must lie at the API; a DMS call must end within the
+        /// frame's budget, counted from when the frame was received.
+        /// </summary>
+        public async Task<ResultFrame> RunAsync(CommandFrame frame, long received, CancellationToken cancellationToken)
+        {
+            // A command that is no name of the enum is handed on as no member of it, so the pipeline
+            // refuses it and records that.
+            Command command = Enum.TryParse(frame.Command, ignoreCase: true, out Command named) && !char.IsAsciiDigit(frame.Command.FirstOrDefault()) ? named : (Command)(-1);
+            bool uploads = command is Command.Read or Command.Cmis;
+            if ((uploads && (frame.Upload == null || !IsAt(api, frame.Upload.Url))) || (frame.Content != null && !IsAt(api, frame.Content.Download.Url)))
+            {
+                return ResultFrame.NotAccessible(frame.Id);
+            }
+
+            using CancellationTokenSource budget = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            if (command == Command.Cmis)
+            {
+                TimeSpan left = TimeLeft(frame, Stopwatch.GetElapsedTime(received));
+                if (left <= TimeSpan.Zero)
+                {
+                    return ResultFrame.Unavailable(frame.Id);
+                }
+
+                budget.CancelAfter(left);
+            }
+
+            try
+            {
+                Request request = new Request(frame.Token, command, frame.Path!, frame.Query!, frame.To, frame.Id, command == Command.Cmis && frame.Url != null ? Relayed(frame) : null);
+                Response response = await pipeline.HandleAsync(request, budget.Token).ConfigureAwait(continueOnCapturedContext: false);
+                return response switch
+                {
+                    Response.Entries entries => Listed(frame.Id, entries),
+                    Response.File file when uploads => await UploadAsync(frame, file, budget.Token).ConfigureAwait(continueOnCapturedContext: false),
+                    Response.Done done => ResultFrame.Done(frame.Id, done.Path.ToString()),
+                    Response.Answered answered => ResultFrame.Answered(frame.Id, answered),
+                    Response.TooLarge tooLarge => ResultFrame.TooLarge(frame.Id, tooLarge),
+                    _ when response == Response.Exists => ResultFrame.Exists(frame.Id),
+                    _ when response == Response.Unconfirmed => ResultFrame.Unconfirmed(frame.Id),
+                    _ when response == Response.NotAccessible => ResultFrame.NotAccessible(frame.Id),
+                    _ => ResultFrame.Unavailable(frame.Id),
+                };
+            }
+            catch (Exception)
+            {
+                // Whatever was not answered is unavailable; the pipeline has recorded what it decided.
+                return ResultFrame.Unavailable(frame.Id);
+            }
+        }
 
         /// <summary>
         /// The content download is wrapped in a lambda, so the file is opened only when the DMS

@@ -26,19 +26,21 @@ internal sealed class LinkService : BackgroundService
 {
     private readonly LanromexSettings settings;
     private readonly Pipeline pipeline;
+    private readonly ICredentialStore file;
+    private readonly ILinkLog log;
 
-    public LinkService(LanromexSettings settings, Pipeline pipeline)
+    /// <summary>The credential store and the log are the start's: Windows's own, or the stand-ins elsewhere.</summary>
+    public LinkService(LanromexSettings settings, Pipeline pipeline, ICredentialStore file, ILinkLog log)
     {
         this.settings = settings;
         this.pipeline = pipeline;
+        this.file = file;
+        this.log = log;
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        using var log = new Log();
-
         GatewayCredential? credential;
-        var file = new CredentialFile();
         try
         {
             // A LanromexSettingsException carries a message meant for the administrator, about bad
@@ -93,7 +95,7 @@ internal sealed class LinkService : BackgroundService
     }
 
     /// <summary>What the link has to say, written once per change of mind rather than on every retry.</summary>
-    private sealed class Log : ILinkLog, System.IDisposable
+    internal sealed class Log : ILinkLog, System.IDisposable
     {
         /// <summary>
         /// The fixed ids 1200 and 1201 below set notes apart from problems for anyone filtering the
