@@ -4,7 +4,7 @@ using System.Text;
 using System.Text.Json;
 
 /// <summary>Writing the settings file: the tenant and client ids, the access group's SID, the optional switches, the shares in command-line order and
-/// their local paths. UTF-8, no BOM.</summary>
+/// their local paths, and the DMS endpoints. UTF-8, no BOM.</summary>
 public static class SettingsText
 {
     /// <summary>Indented, and non-ASCII characters are written out rather than escaped.</summary>
@@ -44,6 +44,21 @@ public static class SettingsText
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
+            // The DMS endpoints in command-line order, each with how the gateway signs in there.
+            if (settings.DmsEndpoints.Count > 0)
+            {
+                writer.WriteStartArray("dmsEndpoints");
+                foreach (DmsEndpoint endpoint in settings.DmsEndpoints)
+                {
+                    writer.WriteStartObject();
+                    writer.WriteString("url", endpoint.Url);
+                    writer.WriteString("auth", DmsEndpoint.Name(endpoint.Auth));
+                    if (endpoint.Writable)
+                        writer.WriteBoolean("writable", true);
+                    writer.WriteEndObject();
+                }
+                writer.WriteEndArray();
+            }
             writer.WriteEndObject();
         }
         // The bytes carry no BOM, and the text ends with the platform's newline.

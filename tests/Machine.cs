@@ -1,0 +1,68 @@
+using System.Diagnostics;
+
+namespace Lanromex.Tests;
+
+/// <summary>A stand-in machine folder with the built gateway unpacked under its Program Files, run the way a person runs it.</summary>
+internal sealed class Machine : IDisposable
+{
+    public const string Tenant = "7f8c1c2e-0000-4000-8000-000000000001";
+
+    public Machine()
+    {
+        Directory.CreateDirectory(Program);
+        foreach (var file in Directory.EnumerateFiles(AppContext.BaseDirectory))
+        {
+            File.Copy(file, Path.Combine(Program, Path.GetFileName(file)));
+        }
+
+        Write("machine.json", """{ "name": "GW01", "dnsName": "gw01.corp.example", "productType": "ServerNT" }""");
+        Write("groups.txt", "S-1-5-21-1000-2000-3000-1105 Gateway Users");
+        Directory.CreateDirectory(Path.Combine(Root, "srv", "docs"));
+        Directory.CreateDirectory(Path.Combine(Root, "srv", "team", "lorvibex-trash"));
+    }
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("lanromex-machine-").FullName;
+
+    public string Program => Path.Combine(Root, "C", "Program Files", "lorvibex");
+
+    public string Settings => Path.Combine(Program, "settings.json");
+
+    /// <summary>The install arguments for this machine's two shares, the second writable.</summary>
+    public string[] Install(params string[] more) =>
+        ["install", "--tenant", Tenant, "--group", "Gateway Users", "--share", @"\\GW01\docs=" + Path.Combine(Root, "srv", "docs"),
+         "--writable-share", @"\\fs01.corp.example\team=" + Path.Combine(Root, "srv", "team"), "--api-url", "https://localhost:8443", .. more];
+
+    public void Write(string name, string text) => File.WriteAllText(Path.Combine(Root, name), text);
+
+    public string? Read(string name) => File.Exists(Path.Combine(Root, name)) ? File.ReadAllText(Path.Combine(Root, name)) : null;
+
+    public (int Exit, string Output) Run(string[] arguments, string input = "", IDictionary<string, string>? environment = null)
+    {
+        var start = new ProcessStartInfo(Path.Combine(Program, "lorvibex-gateway"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var argument in arguments)
+        {
+            start.ArgumentList.Add(argument);
+        }
+
+        start.Environment["LANROMEX_MACHINE"] = Root;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+        {
+            start.Environment[name] = value;
+        }
+
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + error.Result);
+    }
+
+    public void Dispose() => Directory.Delete(Root, recursive: true);
+}
