@@ -1,8 +1,13 @@
 /*
  * STAND-IN for Active Directory's user accounts and the LSA logon: accounts.txt in the machine
  * folder holds a row per account (SID, UPN, flags disabled/notdelegated/admin or -, group SIDs or
- * -). A logon yields that user's SID and groups and runs the action as this process.
+ * -, and optionally a Linux uid). A logon yields that user's SID and groups and runs the action as
+ * this process; where the row names a uid, the action's file access runs under that uid (the
+ * thread's setfsuid), so the folders' own permission bits apply, as NTFS permissions do under
+ * Windows impersonation.
  */
+using System.Runtime.InteropServices;
+
 namespace Lanromex.Stubs;
 
 internal sealed class FileAccounts : IAccountDirectory, IUserLogon
@@ -25,16 +30,35 @@ internal sealed class FileAccounts : IAccountDirectory, IUserLogon
             throw new LogonRefusedException($"The account {userPrincipalName} is disabled.");
         }
 
-        return new Session(Sid.Parse(row[0]), MachineFolder.List(row[3]).Select(Sid.Parse).ToHashSet());
+        return new Session(Sid.Parse(row[0]), MachineFolder.List(row[3]).Select(Sid.Parse).ToHashSet(), row.Length > 4 ? uint.Parse(row[4], System.Globalization.CultureInfo.InvariantCulture) : null);
     }
 
-    private sealed class Session(Sid user, IReadOnlySet<Sid> groups) : IUserSession
+    [DllImport("libc", EntryPoint = "setfsuid")]
+    private static extern int SetFileSystemUser(uint uid);
+
+    private sealed class Session(Sid user, IReadOnlySet<Sid> groups, uint? uid) : IUserSession
     {
         public Sid User => user;
 
         public IReadOnlySet<Sid> Groups => groups;
 
-        public T Run<T>(Func<T> action) => action();
+        public T Run<T>(Func<T> action)
+        {
+            if (uid is not { } asUser)
+            {
+                return action();
+            }
+
+            var was = (uint)SetFileSystemUser(asUser);
+            try
+            {
+                return action();
+            }
+            finally
+            {
+                SetFileSystemUser(was);
+            }
+        }
 
         public Task<T> RunAsync<T>(Func<Task<T>> action) => action();
 
