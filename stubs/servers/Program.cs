@@ -11,6 +11,7 @@
  *     signs a token with the same key;
  *   - a DMS: a CMIS browser binding over the folder --dms names, at /cmis/browser, for the users of
  *     --dms-user name:password (Basic login passed through by the gateway).
+ * It answers on the port after --port too, so two DMS endpoints can have origins of their own.
  * Usage: lanromex-servers serve --state DIR --code CODE [--port 8443] [--refuse \\srv\share,...]
  *          [--downloads DIR] [--dms DIR] [--dms-user name:password] [--token-file FILE]
  *        lanromex-servers token --state DIR --tenant ID --audience ID --azp ID --sid SID --upn UPN [--expired]
@@ -62,7 +63,12 @@ _ = Task.Run(async () =>
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(port, listen => listen.UseHttps(certificate)));
+// The next port serves too, so a second DMS endpoint can have an origin of its own.
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.ListenLocalhost(port, listen => listen.UseHttps(certificate));
+    kestrel.ListenLocalhost(port + 1, listen => listen.UseHttps(certificate));
+});
 var app = builder.Build();
 app.UseWebSockets();
 
@@ -200,7 +206,7 @@ app.Map("/cmis/browser/{**path}", async (HttpContext http, string? path) =>
     return Results.Json(Properties(created, root), statusCode: 201);
 });
 
-Console.WriteLine($"Listening on {origin}; trust {Path.Combine(state, "cert.pem")} through SSL_CERT_FILE.");
+Console.WriteLine($"Listening on {origin} and port {port + 1}; trust {Path.Combine(state, "cert.pem")} through SSL_CERT_FILE.");
 app.Run();
 
 // A command frame as the relay sends it: the token from --token-file and an upload ticket at this
