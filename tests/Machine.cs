@@ -21,8 +21,12 @@ internal sealed class Machine : IDisposable
         Write("groups.txt", "S-1-5-21-1000-2000-3000-1105 Gateway Users");
         // Alice's file access runs as nobody, so the trash's permission bits are hers.
         Write("accounts.txt", $"{Alice} alice@corp.example - S-1-5-21-1000-2000-3000-1105 65534\nS-1-5-21-1000-2000-3000-1202 bob@corp.example - -\n");
+        // Alice may reach the shares' folders, and write to the team share; its trash she may write to and not list.
+        File.SetUnixFileMode(Root, (UnixFileMode)0b111_101_101);
         Directory.CreateDirectory(Path.Combine(Root, "srv", "docs"));
         Directory.CreateDirectory(Path.Combine(Root, "srv", "team", "lorvibex-trash"));
+        File.SetUnixFileMode(Path.Combine(Root, "srv", "team"), (UnixFileMode)0b111_111_111);
+        File.SetUnixFileMode(Path.Combine(Root, "srv", "team", "lorvibex-trash"), (UnixFileMode)0b111_011_011);
     }
 
     /// <summary>The API the install names: the servers' stand-in's origin, where a test started it.</summary>
