@@ -47,6 +47,17 @@ internal sealed class Machine : IDisposable
 
     public string? Read(string name) => File.Exists(Path.Combine(Root, name)) ? File.ReadAllText(Path.Combine(Root, name)) : null;
 
+    /// <summary>The Event Log stand-in's text once it holds this, waited for ten seconds at most.</summary>
+    public string LogOnceItHolds(string text)
+    {
+        for (var waited = 0; waited < 100 && !(Read("EventLog.txt") ?? string.Empty).Contains(text, StringComparison.Ordinal); waited++)
+        {
+            Thread.Sleep(100);
+        }
+
+        return Read("EventLog.txt") ?? string.Empty;
+    }
+
     public string Share(string share, string name) => Path.Combine(Root, "srv", share, name);
 
     public (int Exit, string Output) Run(string[] arguments, string input = "", IDictionary<string, string>? environment = null)

@@ -1,7 +1,7 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 
 namespace Lanromex.Tests;
 
@@ -14,7 +14,7 @@ internal sealed class Servers : IDisposable
 
     private readonly Process process;
 
-    private readonly BlockingCollection<string> printed = [];
+    private readonly List<string> printed = [];
 
     public Servers(Machine machine, params string[] more)
     {
@@ -26,7 +26,13 @@ internal sealed class Servers : IDisposable
         }
 
         process = Process.Start(Start(["serve", "--state", State, "--code", Code, "--port", Port.ToString(), .. more]))!;
-        process.OutputDataReceived += (_, line) => printed.Add(line.Data ?? string.Empty);
+        process.OutputDataReceived += (_, line) =>
+        {
+            lock (printed)
+            {
+                printed.Add(line.Data ?? string.Empty);
+            }
+        };
         process.BeginOutputReadLine();
         WaitFor("Listening on");
     }
@@ -44,19 +50,29 @@ internal sealed class Servers : IDisposable
         ["LANROMEX_LOGIN_URL"] = Origin,
     };
 
-    /// <summary>The next printed line that starts so, within half a minute.</summary>
+    /// <summary>The first printed line not taken yet that starts so, waited for half a minute at most.</summary>
     public string WaitFor(string start)
     {
-        while (printed.TryTake(out var line, TimeSpan.FromSeconds(30)))
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(50))
         {
-            if (line.StartsWith(start, StringComparison.Ordinal))
+            lock (printed)
             {
-                return line;
+                var at = printed.FindIndex(line => line.StartsWith(start, StringComparison.Ordinal));
+                if (at >= 0)
+                {
+                    var line = printed[at];
+                    printed.RemoveAt(at);
+                    return line;
+                }
             }
         }
 
         throw new TimeoutException($"The servers printed no line starting '{start}'.");
     }
+
+    /// <summary>The result frame the gateway sent for a command frame, as the relay printed it.</summary>
+    public JsonElement Result(string id) =>
+        JsonDocument.Parse(WaitFor($"result {{\"event\":\"result\",\"data\":{{\"id\":\"{id}\"")["result ".Length..]).RootElement.GetProperty("data");
 
     /// <summary>A line on the servers' standard input: a command frame for the link, or a close.</summary>
     public void Send(string line) => process.StandardInput.WriteLine(line);

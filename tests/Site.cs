@@ -19,6 +19,8 @@ internal sealed class Site : IDisposable
         }
     }
 
+    private System.Diagnostics.Process? gateway;
+
     public Machine Machine { get; } = new();
 
     public Servers Servers { get; }
@@ -30,8 +32,13 @@ internal sealed class Site : IDisposable
     public (int Exit, string Output) Check(string[] words, string? token = null) =>
         Machine.Run(["check", .. words], token ?? Token(), Servers.Environment);
 
+    /// <summary>Starts the service, which dials the relay; the frames sent before it is there wait for it.</summary>
+    public void Serve() => gateway = Machine.Serve(Servers.Environment);
+
     public void Dispose()
     {
+        gateway?.Kill();
+        gateway?.WaitForExit();
         Servers.Dispose();
         Machine.Dispose();
     }
