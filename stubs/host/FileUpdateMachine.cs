@@ -91,8 +91,8 @@ internal sealed class FileUpdateMachine : IUpdateMachine
             : throw new HttpRequestException($"{address} answered 404.", null, HttpStatusCode.NotFound);
     }
 
-    /// <summary>A stand-in package is text: "name: value" lines, then "digest: " and the SHA-256 of all before it. The digest
-    /// holding is the signature holding; the signer's usages and the timestamps are its lines.</summary>
+    /// <summary>A stand-in package is text: "name: value" lines, one of them "digest: " and the SHA-256 of all the others, each
+    /// ending in a line break. The digest holding is the signature holding; the signer's usages and the timestamps are its lines.</summary>
     public SignatureFacts Signature(string path)
     {
         var (lines, digested) = Package(path);
@@ -114,9 +114,9 @@ internal sealed class FileUpdateMachine : IUpdateMachine
     private static (Dictionary<string, string> Lines, string Digested) Package(string path)
     {
         var text = File.ReadAllText(MachineFolder.Local(path));
-        var at = text.IndexOf("digest: ", StringComparison.Ordinal);
         var lines = text.Split('\n').Select(line => line.Split(": ", 2)).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim());
-        return (lines, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(at < 0 ? text : text[..at]))));
+        var signed = string.Join('\n', text.Split('\n').Where(line => !line.StartsWith("digest: ", StringComparison.Ordinal)));
+        return (lines, Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(signed))));
     }
 
     private static string TaskFile(string name, string extension) => Path.Combine(MachineFolder.Root, "tasks", name + extension);
