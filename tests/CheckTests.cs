@@ -55,4 +55,24 @@ public sealed class CheckTests
         Assert.Equal("refused: ShareNotAllowed", Refusal(["list", @"\\GW01\private"]));
         Assert.Equal("refused: ShareNotWritable", Refusal(["mkdir", @"\\GW01\docs\plans"]));
     }
+
+    [Fact]
+    public void TheRulesOfChangesKeepShareRootsSharesAndTheTrashWhereTheyAre()
+    {
+        using var site = new Site();
+        Directory.CreateDirectory(site.Machine.Share("team", "plans"));
+        File.WriteAllText(site.Machine.Share("team", "draft.txt"), "draft");
+
+        string Answer(params string[] words) => site.Check(words).Output.Split('\n')[0];
+
+        Assert.Equal("refused: ShareRoot", Answer("delete", @"\\fs01.corp.example\team"));
+        Assert.Equal("refused: OtherShare", Answer("move", @"\\fs01.corp.example\team\draft.txt", @"\\GW01\docs\draft.txt"));
+        Assert.Equal("refused: IntoItself", Answer("move", @"\\fs01.corp.example\team\plans", @"\\fs01.corp.example\team\plans\2027"));
+        Assert.Equal("refused: InTrash", Answer("list", @"\\fs01.corp.example\team\lorvibex-trash"));
+        Assert.Equal("refused: the name is taken", Answer("move", @"\\fs01.corp.example\team\draft.txt", @"\\fs01.corp.example\team\plans"));
+        Assert.Equal("already so: \\\\fs01.corp.example\\team\\plans", site.Check(["mkdir", @"\\fs01.corp.example\team\plans"]).Output.Split('\n')[1]);
+        Directory.Delete(site.Machine.Share("team", "lorvibex-trash"));
+        Assert.Equal("refused: TrashMissing", Answer("delete", @"\\fs01.corp.example\team\draft.txt"));
+        Assert.True(File.Exists(site.Machine.Share("team", "draft.txt")));
+    }
 }
