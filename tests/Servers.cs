@@ -16,7 +16,7 @@ internal sealed class Servers : IDisposable
 
     private readonly List<string> printed = [];
 
-    public Servers(Machine machine, params string[] more)
+    public Servers(Machine machine, string[] more)
     {
         State = Path.Combine(machine.Root, "relay");
         using (var free = new TcpListener(IPAddress.Loopback, 0))

@@ -11,7 +11,7 @@ public sealed class ServiceTests
     [Fact]
     public void TheServiceSaysHelloAndAnswersEachCommandFrame()
     {
-        using var site = new Site(enrolled: true);
+        using var site = new Site(enrolled: true, "--refuse", @"\\fs01.corp.example\team");
 
         site.Serve();
         Send(site, new { id = "1", command = "list" });
@@ -22,6 +22,7 @@ public sealed class ServiceTests
         Assert.Contains($"https://localhost:{site.Servers.Port + 1}/cmis/browser", hello);
         Assert.Equal([@"\\fs01.corp.example\team", @"\\GW01\docs"], site.Servers.Result("1").GetProperty("entries").EnumerateArray().Select(entry => entry.GetProperty("path").GetString()));
         Assert.Equal("not_accessible", site.Servers.Result("2").GetProperty("outcome").GetString());
+        Assert.Contains(@"Another gateway of this tenant already serves \\fs01.corp.example\team", site.Machine.LogOnceItHolds("Another gateway"));
     }
 
     [Fact]

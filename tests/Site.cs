@@ -3,10 +3,10 @@ namespace Lanromex.Tests;
 /// <summary>A machine with the gateway installed against the servers' stand-in, its DMS over a folder of the machine.</summary>
 internal sealed class Site : IDisposable
 {
-    public Site(bool enrolled = false)
+    public Site(bool enrolled = false, params string[] servers)
     {
-        Servers = new Servers(Machine, "--dms", Machine.Share("dms", ""), "--dms-user", "alice:secret", "--downloads", Machine.Share("content", ""),
-            "--token-file", Path.Combine(Machine.Root, "token.txt"));
+        Servers = new Servers(Machine, ["--dms", Machine.Share("dms", ""), "--dms-user", "alice:secret", "--downloads", Machine.Share("content", ""),
+            "--token-file", Path.Combine(Machine.Root, "token.txt"), .. servers]);
         Machine.Api = Servers.Origin;
         Directory.CreateDirectory(Machine.Share("dms", "reports"));
         Directory.CreateDirectory(Machine.Share("content", ""));
