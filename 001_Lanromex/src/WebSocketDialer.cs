@@ -10,9 +10,6 @@ public sealed class WebSocketDialer(Uri api) : IGatewayDialer
     /// <summary>Where the link is, on the API's host.</summary>
     public const string Route = "/api/internal/lanromex/link";
 
-    /// <summary>The largest frame read: a command is small, and more is not waited for.</summary>
-    private const int MaxFrameBytes = 4 * 1024 * 1024;
-
     public async Task<IGatewaySocket> DialAsync(GatewayCredential credential, CancellationToken cancellationToken)
     {
         var socket = new ClientWebSocket();
@@ -50,11 +47,6 @@ public sealed class WebSocketDialer(Uri api) : IGatewayDialer
                 if (received.MessageType == WebSocketMessageType.Close)
                 {
                     return null;
-                }
-
-                if (message.Length + received.Count > MaxFrameBytes)
-                {
-                    throw new InvalidDataException($"lorvibex sent a frame of more than {MaxFrameBytes} bytes.");
                 }
 
                 message.Write(buffer, 0, received.Count);

@@ -14,7 +14,7 @@ internal sealed class FileMachine : IMachine
     private const string FullControl = "2032127";
 
     /// <summary>machine.json: name, dnsName, productType, elevated; read anew each time, so a change applies at once.</summary>
-    private static JsonElement Facts
+    internal static JsonElement Facts
     {
         get
         {
@@ -76,18 +76,7 @@ internal sealed class FileMachine : IMachine
         }
     }
 
-    public LanromexSettings LoadSettings()
-    {
-        var path = MachineFolder.Local(SettingsPath);
-        try
-        {
-            return LanromexSettings.Parse(File.ReadAllText(path));
-        }
-        catch (IOException error)
-        {
-            throw new LanromexSettingsException($"{SettingsPath} cannot be read: {error.Message}", error);
-        }
-    }
+    public LanromexSettings LoadSettings() => Service.SettingsFile.Load(MachineFolder.Local(SettingsPath));
 
     /// <summary>groups.txt rows: SID, then the group's name.</summary>
     public Sid? FindGroup(string name) =>
@@ -100,7 +89,7 @@ internal sealed class FileMachine : IMachine
             .Select(row => (IReadOnlyList<string>)["Path=" + string.Join(' ', row[1..])]).FirstOrDefault()!;
 
     /// <summary>service.txt: the image path on its first line, the state (running, stopped) on its second.</summary>
-    private static string ServiceFile => Path.Combine(MachineFolder.Root, "service.txt");
+    internal static string ServiceFile => Path.Combine(MachineFolder.Root, "service.txt");
 
     public string RegisteredService() => File.Exists(ServiceFile) ? File.ReadAllLines(ServiceFile)[0] : null!;
 

@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Lanromex.Service;
 
 namespace Lanromex.Stubs;
@@ -26,26 +25,14 @@ internal sealed class FileUpdateMachine : IUpdateMachine
 
     public string SystemFolder => @"C:\Windows\System32";
 
-    public DateTimeOffset Now
-    {
-        get
-        {
-            var path = Path.Combine(MachineFolder.Root, "machine.json");
-            using var facts = JsonDocument.Parse(File.Exists(path) ? File.ReadAllText(path) : "{}");
-            return facts.RootElement.TryGetProperty("now", out var now) ? now.GetDateTimeOffset() : DateTimeOffset.UtcNow;
-        }
-    }
+    public DateTimeOffset Now => FileMachine.Facts.TryGetProperty("now", out var now) ? now.GetDateTimeOffset() : DateTimeOffset.UtcNow;
 
     /// <summary>products.txt rows: a version, then its install state (5 is installed).</summary>
     public IReadOnlyList<RelatedProduct> RelatedProducts() =>
         [.. MachineFolder.Rows("products.txt").Select(row => new RelatedProduct(row[0], int.Parse(row[1], CultureInfo.InvariantCulture)))];
 
     /// <summary>Stopped is 1, running 4, as the service controller counts them.</summary>
-    public int ServiceStatus()
-    {
-        var path = Path.Combine(MachineFolder.Root, "service.txt");
-        return File.Exists(path) && File.ReadAllLines(path).Skip(1).Contains("running") ? 4 : 1;
-    }
+    public int ServiceStatus() => File.Exists(FileMachine.ServiceFile) && File.ReadAllLines(FileMachine.ServiceFile).Skip(1).Contains("running") ? 4 : 1;
 
     public string ReadText(string path) => File.Exists(MachineFolder.Local(path)) ? File.ReadAllText(MachineFolder.Local(path)) : null!;
 
