@@ -87,9 +87,10 @@ internal sealed class LinkConnection : IDisposable
             await Task.WhenAll(all).WaitAsync(patience).ConfigureAwait(false);
             return 0;
         }
-        catch (TimeoutException)
+        catch (Exception)
         {
-            // Only commands are counted. Refusals still sending are waited for but not reported.
+            // The patience ran out, or a command ended cancelled or failed. Only commands are
+            // counted. Refusals still sending are waited for but not reported.
             return commands.Count(command => !command.IsCompleted);
         }
     }

@@ -62,10 +62,10 @@ internal sealed class LinkConnection : IDisposable
         Task[] through;
         using (gate.EnterScope())
         { commands = [.. answering]; through = [cancelling, .. answering, .. refusing]; }
-        // On timeout only unfinished commands are counted; refusals still pending are waited for
-        // but not reported.
+        // On timeout, or when a command ended cancelled or failed, only unfinished commands are
+        // counted; refusals still pending are waited for but not reported.
         try { await Task.WhenAll(through).WaitAsync(patience).ConfigureAwait(false); return 0; }
-        catch (TimeoutException) { return commands.Count(command => !command.IsCompleted); }
+        catch (Exception) { return commands.Count(command => !command.IsCompleted); }
     }
 
     /// <summary>Disposes the cancellation source once its cancellation has run.</summary>

@@ -29,7 +29,7 @@ public static class SearchSql
         // A named machine is quoted as an identifier, with its own double quotes doubled.
         string view = scope.Machine is null ? "SystemIndex" : "\"" + scope.Machine.Replace("\"", "\"\"", StringComparison.Ordinal) + "\".SystemIndex";
         // The invariant culture keeps the TOP number free of culture-specific digit grouping.
-        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"SELECT TOP {top} {Columns} FROM {view} WHERE SCOPE={Literal(scope.Url)} AND {string.Join(" AND ", conditions)} ORDER BY System.DateModified DESC");
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"SELECT TOP {top} {Columns} FROM {view} WHERE {string.Join(" AND ", conditions.Prepend("SCOPE=" + Literal(scope.Url)))} ORDER BY System.DateModified DESC");
     }
 
     /// <summary>
