@@ -1,9 +1,9 @@
 namespace Lanromex;
 
 /// <summary>Spools downloads into files of their own in a folder, each deleted when it is closed.</summary>
-public sealed class SpoolFolder(string? folder = null) : ISpool
+public sealed class SpoolFolder : ISpool
 {
-    private readonly string folder = folder ?? Path.Combine(Path.GetTempPath(), "lorvibex-gateway-spool");
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "lorvibex-gateway-spool");
 
     public Stream Create()
     {
