@@ -251,10 +251,10 @@ public sealed class GatewayLink
         // other close takes the default branch.
         switch (closeCode)
         {
-            case 4001:
+            case CloseCodes.CredentialRefused:
                 log.Problem($"{credential.Api.Authority} refused this gateway's credential (gateway {credential.Id}). {StorePage} shows its status. If this machine is to run it: revoked or not listed, get a code with Add gateway; listed and not revoked, with New code on its row: using that code disconnects any other machine enrolled as that gateway. Then run 'lorvibex-gateway enroll' here. The next attempt is in {Seconds(Backoff.Longest)}.");
                 return Backoff.Longest;
-            case 4002:
+            case CloseCodes.ProtocolUnsupported:
                 // The close reason is read as the lowest version the server accepts; a null
                 // reason, or one that is not a three-part version, takes the other branch.
                 if (GatewayVersion.TryParse(closeReason, out var required))
@@ -267,7 +267,7 @@ public sealed class GatewayLink
                     log.Problem($"lorvibex no longer speaks this gateway's protocol (1): install the current version. The next attempt is in {Seconds(Backoff.Longest)}.");
                 }
                 return Backoff.Longest;
-            case 4003:
+            case CloseCodes.SessionEnded:
                 log.Problem($"{credential.Api.Authority} ended this gateway's session (gateway {credential.Id}): another connection took its place, or the gateway was revoked or enrolled again. {StorePage} shows its status. If a second machine runs with this gateway's credential, enroll one of them anew. The next attempt is in {Seconds(Backoff.Longest)}.");
                 return Backoff.Longest;
             default:

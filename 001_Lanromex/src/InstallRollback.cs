@@ -83,7 +83,7 @@ public sealed class InstallRollback(IMachine machine, IUpdateMachine updates, Te
     {
         try
         {
-            updates.DeleteTask("lorvibex On-Premises Gateway update");
+            updates.DeleteTask(GatewayTasks.Update);
             output.WriteLine("Removed the task 'lorvibex On-Premises Gateway update', which the install this ends had registered.");
         }
         catch (Exception failure)

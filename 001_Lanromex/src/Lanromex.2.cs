@@ -71,7 +71,7 @@ public static class DmsRules
 
         // The length cap applies before any parsing, so a 2049-character URL is refused without
         // being split.
-        if (call.Url.Length > 2048)
+        if (call.Url.Length > DmsEndpoint.MaxUrlLength)
         {
             return Refusal.UrlMalformed;
         }

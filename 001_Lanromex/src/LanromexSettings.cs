@@ -140,9 +140,9 @@ public sealed record LanromexSettings(TokenSettings Tokens, IdentitySettings Ide
 
         // The cap is checked before any entry. A list of 51 therefore yields just this one
         // problem, with no errors for its individual entries.
-        if (entries is { Count: > 50 })
+        if (entries is { Count: > DmsEndpoint.MaxEndpoints })
         {
-            problems.Add($"dmsEndpoints: more than {50}; one gateway relays at most {50}.");
+            problems.Add($"dmsEndpoints: more than {DmsEndpoint.MaxEndpoints}; one gateway relays at most {DmsEndpoint.MaxEndpoints}.");
             return endpoints;
         }
 

@@ -47,9 +47,9 @@ public static class LastAttempt
         if (task is null || GatewayTasks.Arguments(task.Definition) != GatewayTasks.InstallArguments(package)) return AttemptOutcome.NeverBegan;
 
         // Queued (2) or running (4), or a last result of SCHED_S_TASK_RUNNING.
-        if (task.State is 2 or 4 || task.LastResult == 0x41301) return AttemptOutcome.Running;
+        if (task.State is GatewayTasks.Queued or GatewayTasks.Running || task.LastResult == GatewayTasks.StillRunning) return AttemptOutcome.Running;
         // Never run (SCHED_S_TASK_HAS_NOT_RUN), or not run since the run recorded before the attempt.
-        if (task.LastResult == 0x41303 || task.LastRun == lastRunBefore)
+        if (task.LastResult == GatewayTasks.HasNotRun || task.LastRun == lastRunBefore)
         {
             // No run since the attempt was set up: within the grace the run may still be about to
             // start, and after it the attempt counts as never begun.

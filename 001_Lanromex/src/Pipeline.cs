@@ -556,7 +556,7 @@ public sealed class Pipeline
         }
 
         // A search phrase of too many words is refused.
-        if (request.Command == Command.Search && SearchSql.Words(request.Query!).Length > 16)
+        if (request.Command == Command.Search && SearchSql.Words(request.Query!).Length > SearchSql.MaxWords)
         {
             // The query is not null here, because a Search has already passed IsQuery. A phrase
             // that SearchSql splits into 17 words is refused, while one of 16 words passes.

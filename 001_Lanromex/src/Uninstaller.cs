@@ -72,7 +72,7 @@ public sealed class Uninstaller
             settings = ReadSettings();
             failures = 0;
 
-            expectedInstaller = new[] { "lorvibex On-Premises Gateway installation", "lorvibex On-Premises Gateway update" };
+            expectedInstaller = new[] { GatewayTasks.Installation, GatewayTasks.Update };
             // Both names are always tried: a failure on the first is counted by Step and the loop
             // goes on to the second.
             for (number = 0; number < expectedInstaller.Length; number++)
@@ -87,7 +87,7 @@ public sealed class Uninstaller
                         return;
                     }
 
-                    if (name == "lorvibex On-Premises Gateway installation")
+                    if (name == GatewayTasks.Installation)
                     {
                         installationTask = true;
                     }
@@ -137,7 +137,7 @@ public sealed class Uninstaller
             // A null id switches the guidance to the wording that points at the Event Log instead
             // of naming the gateway.
             string enrolled = EnrolledAs();
-            _output . WriteLine(enrolled == null ? "  The gateway at lorvibex, if no machine is to run it any more: Revoke it under On-Premises Gateway in the lorvibex store. The latest 'Connected to lorvibex' entry 1200 in the Event Log names the gateway this machine last connected as: check on its row (name, last connection) that it is this machine's before you revoke it. A revoked gateway never connects again, from any machine." : $"  The gateway {enrolled} at lorvibex, if no machine is to run it any more: Revoke it under On-Premises Gateway in the lorvibex store. A revoked gateway never connects again, from any machine.");
+            _output . WriteLine(enrolled == null ? $"  The gateway at lorvibex, if no machine is to run it any more: Revoke it under On-Premises Gateway in the lorvibex store. The latest 'Connected to lorvibex' entry {GatewayLink.NoteEventId} in the Event Log names the gateway this machine last connected as: check on its row (name, last connection) that it is this machine's before you revoke it. A revoked gateway never connects again, from any machine." : $"  The gateway {enrolled} at lorvibex, if no machine is to run it any more: Revoke it under On-Premises Gateway in the lorvibex store. A revoked gateway never connects again, from any machine.");
             // Keeps the allowlisted shares that have no local mount, takes their servers, and
             // removes duplicates regardless of case, keeping the first spelling met. For example,
             // shares on FS1, fs1 and a mounted share give one line for FS1. Without settings the

@@ -239,7 +239,7 @@ public sealed class Updater
             return record;
         }
 
-        var facts = this.updates.Task("lorvibex On-Premises Gateway installation");
+        var facts = this.updates.Task(GatewayTasks.Installation);
         var version = record.Version ?? "?";
         switch (LastAttempt.Of(
             facts,
@@ -255,7 +255,7 @@ public sealed class Updater
             case AttemptOutcome.Done:
                 record = record with { Starting = null, StartsAt = null };
                 // 3010 still counts as done; only the message differs.
-                if (facts!.LastResult == 3010)
+                if (facts!.LastResult == LastAttempt.InstalledRestartWanted)
                 {
                     this.Note(
                         $"The gateway was updated to {version}. Windows wants a restart to finish it: until then the older program may still run.");
@@ -391,7 +391,7 @@ public sealed class Updater
         }
 
         // States 2 and 4 count as a busy task; replacing it then would cut into an installation.
-        var taskRunning = this.updates.Task("lorvibex On-Premises Gateway installation") is { State: 2 or 4 };
+        var taskRunning = this.updates.Task(GatewayTasks.Installation) is { State: GatewayTasks.Queued or GatewayTasks.Running };
         if (taskRunning)
         {
             this.output.WriteLine("An installation by the task runs; the update waits for the next run.");
@@ -434,7 +434,7 @@ public sealed class Updater
 
             // The task's last run before the handover lets the next run tell a new run of the task
             // from an older one.
-            var lastRun = this.updates.Task("lorvibex On-Premises Gateway installation")?.LastRun;
+            var lastRun = this.updates.Task(GatewayTasks.Installation)?.LastRun;
             this.Note(
                 $"{release.Version} was downloaded and checked, and is handed to Windows Installer: the task 'lorvibex On-Premises Gateway installation' installs it a minute from now. The next run says how it ended.");
             var movesOn = this.updates.Now + HandOverDelay;
@@ -467,12 +467,12 @@ public sealed class Updater
             // this attempt, so its package is kept even if ReplaceTask throws.
             handed = true;
             this.updates.ReplaceTask(
-                "lorvibex On-Premises Gateway installation",
+                GatewayTasks.Installation,
                 GatewayTasks.InstallationTask(
                     this.updates.SystemFolder,
                     attemptPath,
-                    trigger.Value.Item1,
-                    trigger.Value.Item2));
+                    trigger.Value.Start,
+                    trigger.Value.End));
             return 0;
         }
         finally

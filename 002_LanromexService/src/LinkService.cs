@@ -60,7 +60,7 @@ internal sealed class LinkService : BackgroundService
 
         if (credential == null)
         {
-            log.Note("This gateway is not enrolled with lorvibex yet, so it is not connected: 'lorvibex-gateway check' works, requests from lorvibex do not arrive. To enroll it, use Add gateway under On-Premises Gateway in the lorvibex store, then run 'lorvibex-gateway enroll' here.");
+            log.Note(GatewayLink.NotEnrolled);
             return;
         }
 
@@ -98,14 +98,13 @@ internal sealed class LinkService : BackgroundService
     internal sealed class Log : ILinkLog, System.IDisposable
     {
         /// <summary>
-        /// The fixed ids 1200 and 1201 below set notes apart from problems for anyone filtering the
-        /// Application log.
+        /// The link's own ids set notes apart from problems for anyone filtering the Application log.
         /// </summary>
         private readonly EventLog log = new("Application") { Source = EventLogAudit.Source };
 
-        public void Note(string message) => this.log.WriteEntry(message, EventLogEntryType.Information, 1200);
+        public void Note(string message) => this.log.WriteEntry(message, EventLogEntryType.Information, GatewayLink.NoteEventId);
 
-        public void Problem(string message) => this.log.WriteEntry(message, EventLogEntryType.Error, 1201);
+        public void Problem(string message) => this.log.WriteEntry(message, EventLogEntryType.Error, GatewayLink.ProblemEventId);
 
         public void Dispose() => this.log.Dispose();
     }

@@ -34,7 +34,7 @@ internal sealed class WindowsMachine : IMachine
     /// Serves as both the service key name and the display name, so every service method and
     /// RegisteredService address the same registration.
     /// </summary>
-    private const string ServiceName = "lorvibex On-Premises Gateway";
+    private const string ServiceName = Installer.ServiceName;
 
     public bool IsElevated
     {

@@ -69,7 +69,7 @@ internal sealed class WindowsUpdateMachine : IUpdateMachine, IDisposable
 
     public int ServiceStatus()
     {
-        using ServiceController service = new("lorvibex On-Premises Gateway");
+        using ServiceController service = new(Installer.ServiceName);
         // The cast gives the ServiceControllerStatus value, so Stopped is 1 and Running is 4.
         return (int)service.Status;
     }
