@@ -55,8 +55,8 @@ public sealed record CheckReply(string Outcome, string? Reason = null, string? D
         }
         if (Incomplete)
             text.AppendLine("(incomplete: not everything is listed)");
-        if (Size is { } size2)
-            text.AppendLine(CultureInfo.InvariantCulture, $"size: {size2} bytes");
+        if (Size is { } length)
+            text.AppendLine(CultureInfo.InvariantCulture, $"size: {length} bytes");
         if (Sha256 is not null)
             text.AppendLine(CultureInfo.InvariantCulture, $"sha256: {Sha256}");
         // The detail is appended as it is, so a detail built by Full adds its multi-line exception

@@ -154,8 +154,8 @@ public sealed class FileCommands : IFileCommands
         {
             try
             {
-                using var levels = files.Enumerate(share).GetEnumerator();
-                levels.MoveNext();
+                using var items = files.Enumerate(share).GetEnumerator();
+                items.MoveNext();
                 // The share's own directory and nothing about it, ever: kind and access say which tile to show.
                 entries.Add(new(share.ToString(), IsDirectory: true, Size: null, Modified: null,
                     Writable: allowlist.IsWritable(share) ? true : null));
@@ -225,8 +225,8 @@ public sealed class FileCommands : IFileCommands
     /// </summary>
     public Response.Entries Find(SharePath directory, string name)
     {
-        var phase = time.GetTimestamp();
-        bool OutOfTime() => time.GetElapsedTime(phase) > limits.FindBudget;
+        var started = time.GetTimestamp();
+        bool OutOfTime() => time.GetElapsedTime(started) > limits.FindBudget;
         var entries = new List<Entry>();
         var scanned = 0;
         var length = 0;

@@ -184,7 +184,7 @@ public static class InstallArguments
         }
         // Endpoints are checked even when earlier problems exist, so wrong addresses are listed
         // alongside them.
-        var endpoints2 = ReadEndpoints(values, endpoints, problems);
+        var dmsEndpoints = ReadEndpoints(values, endpoints, problems);
         if (problems.Count > 0)
         {
             return (null, problems);
@@ -194,7 +194,7 @@ public static class InstallArguments
         // the problem list returned is empty.
         return (new InstallRequest(new SettingsArguments(
                 tenant, client, lorvibexClient, group!,
-                !switches.Contains(AllowUpnMismatch), shares, endpoints2, api, !switches.Contains(NoAutoUpdate)),
+                !switches.Contains(AllowUpnMismatch), shares, dmsEndpoints, api, !switches.Contains(NoAutoUpdate)),
             switches.Contains(Overwrite), installer), problems);
     }
 

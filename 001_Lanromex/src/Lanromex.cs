@@ -380,8 +380,8 @@ namespace Lanromex
         /// </summary>
         public static IReadOnlyList<Finding> Check(IEnumerable<string> servers, IMachine machine)
         {
-            List<string> list = servers.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            if (list.Count == 0)
+            List<string> names = servers.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (names.Count == 0)
             {
                 return Array.Empty<Finding>();
             }
@@ -389,10 +389,10 @@ namespace Lanromex
             (ComputerAccount? Account, string Problem) gatewayAccount = Find(machine, machine.Name, machine.DnsName, null);
             if (gatewayAccount.Account == null)
             {
-                return [.. list.Select((string server) => new Finding(server, State.Unknown, gatewayAccount.Problem))];
+                return [.. names.Select((string server) => new Finding(server, State.Unknown, gatewayAccount.Problem))];
             }
 
-            return [.. list.Select((string server) => Check(server, gatewayAccount.Account, machine))];
+            return [.. names.Select((string server) => Check(server, gatewayAccount.Account, machine))];
         }
 
         /// <summary>
@@ -402,22 +402,22 @@ namespace Lanromex
         /// </summary>
         public static IReadOnlyList<Finding> CheckWeb(IEnumerable<Uri> endpoints, IMachine machine)
         {
-            List<(string Host, string? Name)> list = endpoints.Select((Uri endpoint) => (endpoint.IdnHost, DmsSpn.Host(endpoint, machine.CanonicalHostName))).ToList();
-            IEnumerable<Finding> second = from host in list.Where(((string Host, string? Name) name) => name.Name == null).Select<(string, string?), string>(((string Host, string? Name) name) => name.Host).Distinct(StringComparer.OrdinalIgnoreCase)
-                                          select new Finding(host, State.Unknown, "DNS does not resolve this name, so no Kerberos ticket can be asked for it.");
-            List<string> list2 = list.Select<(string, string?), string?>(((string Host, string? Name) name) => name.Name).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            if (list2.Count == 0)
+            List<(string Host, string? Name)> hosts = endpoints.Select(endpoint => (endpoint.IdnHost, DmsSpn.Host(endpoint, machine.CanonicalHostName))).ToList();
+            IEnumerable<Finding> unresolved = from host in hosts.Where(entry => entry.Name == null).Select(entry => entry.Host).Distinct(StringComparer.OrdinalIgnoreCase)
+                                              select new Finding(host, State.Unknown, "DNS does not resolve this name, so no Kerberos ticket can be asked for it.");
+            List<string> names = hosts.Select(entry => entry.Name).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (names.Count == 0)
             {
-                return [.. second];
+                return [.. unresolved];
             }
 
             (ComputerAccount? Account, string Problem) gatewayAccount = Find(machine, machine.Name, machine.DnsName, null);
             if (gatewayAccount.Account == null)
             {
-                return [.. second, .. list2.Select((string host) => new Finding(host, State.Unknown, gatewayAccount.Problem))];
+                return [.. unresolved, .. names.Select(host => new Finding(host, State.Unknown, gatewayAccount.Problem))];
             }
 
-            return [.. second, .. list2.Select((string host) => CheckWeb(host, gatewayAccount.Account, machine))];
+            return [.. unresolved, .. names.Select(host => CheckWeb(host, gatewayAccount.Account, machine))];
         }
 
         public static string GrantCommands(Sid fileServer, Sid gateway, bool user = false)

@@ -442,11 +442,11 @@ public sealed class Pipeline
         try
         {
             // The session itself is checked before anything runs in it.
-            if (policy.CheckSession(session, caller) is { } seatRefusal)
+            if (policy.CheckSession(session, caller) is { } sessionRefusal)
             {
                 // A refused session returns before anything runs in it; this outcome is not
                 // Recorded, so HandleAsync writes it.
-                return Outcome.Refused(seatRefusal, caller, target);
+                return Outcome.Refused(sessionRefusal, caller, target);
             }
 
             // Requests that change nothing run directly; changes go through Change.
@@ -627,11 +627,11 @@ public sealed class Pipeline
         try
         {
             // The session itself is checked before anything is sent in it.
-            if (policy.CheckSession(session, caller) is { } seatRefusal)
+            if (policy.CheckSession(session, caller) is { } sessionRefusal)
             {
                 // As in Serve, the session is checked before anything is sent; unlike Serve, any
                 // exception from the check leaves the request undecided.
-                return Outcome.Refused(seatRefusal, caller, target);
+                return Outcome.Refused(sessionRefusal, caller, target);
             }
         }
         catch (Exception error)

@@ -45,15 +45,15 @@ public sealed class ServiceStarter
 
             // A service registered before this run is never withdrawn. Neither is one created
             // outside the installer package.
-            bool withdrawCreate = fromInstaller && createdThisRun;
-            string registeredState = fromInstaller && createdThisRun
+            bool withdraw = fromInstaller && createdThisRun;
+            string registeredState = withdraw
                 ? "was registered"
                 : "is registered";
             string? startError = result.WindowsError;
             string failure = startError is not null
                 ? $"The service {registeredState}, and Windows reported an error starting it: {startError}"
                 : $"The service {registeredState} and did not start. The reason is in the Event Log:{Environment.NewLine}  {InstallReport.EventLogCommand(1100)}";
-            return withdrawCreate
+            return withdraw
                 ? failure + Environment.NewLine + Withdraw()
                 : failure;
         }

@@ -59,7 +59,7 @@ public sealed class Uninstaller
         // Taken before the tasks and the service go, and held until the end: an update that is running is waited out first (Hold).
         System.IDisposable held = Hold();
         int failures;
-        string[] expectedInstaller;
+        string[] tasks;
         int number;
         // Set inside the task lambda before DeleteTask is called, so it is true whenever the
         // installation task existed, even when deleting it then failed.
@@ -72,12 +72,12 @@ public sealed class Uninstaller
             settings = ReadSettings();
             failures = 0;
 
-            expectedInstaller = new[] { GatewayTasks.Installation, GatewayTasks.Update };
+            tasks = new[] { GatewayTasks.Installation, GatewayTasks.Update };
             // Both names are always tried: a failure on the first is counted by Step and the loop
             // goes on to the second.
-            for (number = 0; number < expectedInstaller.Length; number++)
+            for (number = 0; number < tasks.Length; number++)
             {
-                string name = expectedInstaller[number];
+                string name = tasks[number];
                 failures += Step("The task '" + name + "'", () =>
                 {
                     // A task that does not exist counts as removed: the lambda returns without
