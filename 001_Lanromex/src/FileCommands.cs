@@ -203,7 +203,7 @@ public sealed class FileCommands : IFileCommands
 
             // The budget is the sum of all paths kept so far; the path that would exceed it is not
             // added.
-            if ((length += path!.ToString().Length) > limits.MaxPathChars)
+            if ((length += path.ToString().Length) > limits.MaxPathChars)
             {
                 truncated = true;
                 break;
@@ -277,7 +277,7 @@ public sealed class FileCommands : IFileCommands
                 {
                     // The cap is tested only when another match turns up, so an answer of exactly
                     // MaxFound matches is not truncated by this check.
-                    if (entries.Count == limits.MaxFound || (length += path!.ToString().Length) > limits.MaxPathChars)
+                    if (entries.Count == limits.MaxFound || (length += path.ToString().Length) > limits.MaxPathChars)
                     {
                         return new(entries, Incomplete: true);
                     }
@@ -296,7 +296,7 @@ public sealed class FileCommands : IFileCommands
                     }
                     else
                     {
-                        queue.Enqueue((path!, reached.Depth + 1));
+                        queue.Enqueue((path, reached.Depth + 1));
                     }
                 }
             }

@@ -78,7 +78,6 @@ public static class InstallArguments
         // turned out to be missing; the later checks ask this set, not the values, whether an
         // argument was given.
         var switches = new HashSet<string>(StringComparer.Ordinal);
-        var installer = false;
         for (var position = 0; position < arguments.Count; position++)
         {
             var name = arguments[position];
@@ -125,7 +124,7 @@ public static class InstallArguments
                     break;
             }
         }
-        installer = switches.Contains(FromInstaller);
+        var installer = switches.Contains(FromInstaller);
         // Any argument other than --overwrite and --from-installer counts as settings, including
         // the flags --allow-upn-mismatch and --no-auto-update. Every one of them then requires
         // tenant, group and something to serve.

@@ -134,7 +134,7 @@ namespace Lanromex
         private DmsCall Relayed(CommandFrame frame)
         {
             CmisContent? content = frame.Content;
-            return new DmsCall(frame.Url, frame.Action, frame.Form ?? Array.Empty<FormField>(), content != null ? new DmsContent(content.Name, content.MimeType, (CancellationToken cancellation) => downloader.OpenAsync(content.Download, cancellation)) : null, frame.Authorization, (DmsReply reply, CancellationToken cancellation) => DeliverAsync(frame.Upload, reply, cancellation));
+            return new DmsCall(frame.Url, frame.Action, frame.Form ?? Array.Empty<FormField>(), content != null ? new DmsContent(content.Name, content.MimeType, cancellation => downloader.OpenAsync(content.Download, cancellation)) : null, frame.Authorization, (reply, cancellation) => DeliverAsync(frame.Upload, reply, cancellation));
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Lanromex
         /// </summary>
         private static ResultFrame Listed(string id, Response.Entries listed)
         {
-            return ResultFrame.Listed(id, [.. listed.Items.Select((Entry item) => new WireEntry(item.Path, item.IsDirectory, item.Size, item.Modified, item.Writable))], listed.Incomplete);
+            return ResultFrame.Listed(id, [.. listed.Items.Select(item => new WireEntry(item.Path, item.IsDirectory, item.Size, item.Modified, item.Writable))], listed.Incomplete);
         }
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace Lanromex
             // Deny entries and entries granting no rights are ignored; only the first allowing
             // entry held by another principal is reported. An empty entry list passes once the
             // owner passes.
-            SettingsAcl.Entry? entry = entries.FirstOrDefault((SettingsAcl.Entry entry) => entry.Allows && entry.Rights != SettingsFolderRights.None && !LocalTrust.ControlsTheMachine(entry.Sid));
+            SettingsAcl.Entry? entry = entries.FirstOrDefault(entry => entry.Allows && entry.Rights != SettingsFolderRights.None && !LocalTrust.ControlsTheMachine(entry.Sid));
             if (entry != null)
             {
                 return entry.Sid + " may open it.";
@@ -389,10 +389,10 @@ namespace Lanromex
             (ComputerAccount? Account, string Problem) gatewayAccount = Find(machine, machine.Name, machine.DnsName, null);
             if (gatewayAccount.Account == null)
             {
-                return [.. names.Select((string server) => new Finding(server, State.Unknown, gatewayAccount.Problem))];
+                return [.. names.Select(server => new Finding(server, State.Unknown, gatewayAccount.Problem))];
             }
 
-            return [.. names.Select((string server) => Check(server, gatewayAccount.Account, machine))];
+            return [.. names.Select(server => Check(server, gatewayAccount.Account, machine))];
         }
 
         /// <summary>
@@ -439,9 +439,7 @@ namespace Lanromex
 
         private static Finding Check(string server, ComputerAccount gateway, IMachine machine)
         {
-            (ComputerAccount? Account, string Problem) tuple = Find(machine, AccountName(server), server.Contains('.', StringComparison.Ordinal) ? server : null, server);
-            ComputerAccount? account = tuple.Account;
-            string problem = tuple.Problem;
+            var (account, problem) = Find(machine, AccountName(server), server.Contains('.', StringComparison.Ordinal) ? server : null, server);
             if (account == null)
             {
                 return new Finding(server, State.Unknown, problem);

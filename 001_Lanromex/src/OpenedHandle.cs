@@ -1,12 +1,12 @@
 using System;
 namespace Lanromex;
-public sealed record OpenedHandle(Boolean IsDiskFile, Boolean IsLink, Boolean IsFolder, String FinalPath)
+public sealed record OpenedHandle(bool IsDiskFile, bool IsLink, bool IsFolder, string FinalPath)
 {
     /// <summary>
     /// Returns null when the opened handle is the path asked for, otherwise the reason it is
     /// refused. The path comparison runs last, after links are already refused.
     /// </summary>
-    public static String? Refusal(OpenedHandle opened, String asked, Boolean? folder)
+    public static string? Refusal(OpenedHandle opened, string asked, bool? folder)
     {
         if (!opened.IsDiskFile)
         {

@@ -49,9 +49,8 @@ public sealed class ServiceStarter
             string registeredState = withdraw
                 ? "was registered"
                 : "is registered";
-            string? startError = result.WindowsError;
-            string failure = startError is not null
-                ? $"The service {registeredState}, and Windows reported an error starting it: {startError}"
+            string failure = result.WindowsError is not null
+                ? $"The service {registeredState}, and Windows reported an error starting it: {result.WindowsError}"
                 : $"The service {registeredState} and did not start. The reason is in the Event Log:{Environment.NewLine}  {InstallReport.EventLogCommand(1100)}";
             return withdraw
                 ? failure + Environment.NewLine + Withdraw()

@@ -7,12 +7,12 @@ using System.Threading.Tasks;
 namespace Lanromex;
 public static class PackageDownload
 {
-    public const String LorvibexProfileUsage = "1.3.6.1.4.1.311.97.979459534.235188540.103261973.570605684";
+    public const string LorvibexProfileUsage = "1.3.6.1.4.1.311.97.979459534.235188540.103261973.570605684";
     public static readonly Guid UpgradeCode = Guid.Parse("22DABB33-1758-4AAC-9F89-BF6F8A7DE344");
-    private const Int32 RevocationUnknown = unchecked((Int32)0x800B010E);
-    public static async Task<String?> FetchAsync(IUpdateMachine updates, ReleaseManifest release, String path, GatewayVersion installed, CancellationToken cancellationToken)
+    private const int RevocationUnknown = unchecked((int)0x800B010E);
+    public static async Task<string?> FetchAsync(IUpdateMachine updates, ReleaseManifest release, string path, GatewayVersion installed, CancellationToken cancellationToken)
     {
-        String? problem;
+        string? problem;
         // Both streams are disposed before the signature and package are read, so those checks see
         // the whole written file.
         await using (Stream source = await updates.GetAsync(release.PackageAddress, cancellationToken).ConfigureAwait(false))
@@ -28,7 +28,7 @@ public static class PackageDownload
             ?? Signature(updates.Signature(path))
             ?? Package(updates.ReadPackage(path), release.Version, installed);
     }
-    public static String? Signature(SignatureFacts signature)
+    public static string? Signature(SignatureFacts signature)
     {
         // Tested before the general nonzero check, so this case gets its own message.
         if (signature.TrustResult == RevocationUnknown)
@@ -49,7 +49,7 @@ public static class PackageDownload
         }
         return null;
     }
-    public static String? Package(PackageFacts package, GatewayVersion named, GatewayVersion installed)
+    public static string? Package(PackageFacts package, GatewayVersion named, GatewayVersion installed)
     {
         if (!Guid.TryParse(package.UpgradeCode, out Guid identity) || identity != UpgradeCode)
         {
@@ -64,11 +64,11 @@ public static class PackageDownload
         // Strictly higher, so a reinstall of the same version or a downgrade is refused.
         return version > installed ? null : $"Its version {version} is not higher than the installed {installed}.";
     }
-    private static async Task<String?> CopyAsync(Stream source, Stream file, ReleaseManifest release, CancellationToken cancellationToken)
+    private static async Task<string?> CopyAsync(Stream source, Stream file, ReleaseManifest release, CancellationToken cancellationToken)
     {
         using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        Byte[] buffer = new Byte[81920];
-        Int64 total = 0;
+        byte[] buffer = new byte[81920];
+        long total = 0;
         int read;
         while ((read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
         {
@@ -88,7 +88,7 @@ public static class PackageDownload
         }
         // Lowercase hex compared with ==, which is ordinal, so the manifest's Sha256 must be
         // lowercase too.
-        String sha256 = Convert.ToHexStringLower(hash.GetHashAndReset());
+        string sha256 = Convert.ToHexStringLower(hash.GetHashAndReset());
         return sha256 == release.Sha256
             ? null
             : $"Its SHA-256 is {sha256}, not the {release.Sha256} the download host names.";
