@@ -12,7 +12,7 @@ using System.Xml.Linq;
 namespace Lanromex;
 
 /// <summary>
-/// The two Task Scheduler jobs the gateway installs for itself (CONCEPT.md 'Updates'): the hourly look for a new version, and the installation of one it handed to Windows Installer once the updater is gone. Pure definitions, so the installer component builds the same task wherever it is installed, and the checks read back what was written.
+/// The two Task Scheduler jobs the gateway installs for itself: the hourly look for a new version, and the installation of one it handed to Windows Installer once the updater is gone. Pure definitions, so the installer component builds the same task wherever it is installed, and the checks read back what was written.
 /// </summary>
 public static class GatewayTasks
 {

@@ -8,7 +8,7 @@ using System.Globalization;
 namespace Lanromex;
 
 /// <summary>
-/// A three-part version as lorvibex compares it: MAJOR.MINOR.PATCH with each part a non-negative integer that does not lead with zero, and nothing else. Semantic Versioning's own grammar, restricted to the release part of it: there are no pre-release identifiers and no build metadata, and "1.2" or "1.2.3.4" is not one (CONCEPT.md 'Updates').
+/// A three-part version as lorvibex compares it: MAJOR.MINOR.PATCH with each part a non-negative integer that does not lead with zero, and nothing else. Semantic Versioning's own grammar, restricted to the release part of it: there are no pre-release identifiers and no build metadata, and "1.2" or "1.2.3.4" is not one.
 /// </summary>
 public readonly record struct GatewayVersion(int Major, int Minor, int Patch) : IComparable<GatewayVersion>
 {

@@ -9,7 +9,7 @@
 namespace Lanromex;
 
 /// <summary>
-/// The identity checks on a caller, before any file operation runs (CONCEPT.md 'Filesystem access audit'). Account properties for the Sid mapping, token groups for the boundary.
+/// The identity checks on a caller, before any file operation runs. Account properties for the Sid mapping, token groups for the boundary.
 /// </summary>
 public sealed class IdentityPolicy
 {

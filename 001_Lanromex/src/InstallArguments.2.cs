@@ -1,7 +1,7 @@
 namespace Lanromex;
 
 /// <summary>Everything <c>install</c> takes, as given on the command line. The installer writes exactly these;
-/// nobody edits <c>lanromex.json</c> by hand (Fordgateway.md 19.3.1).</summary>
+/// nobody edits <c>lanromex.json</c> by hand.</summary>
 public sealed record SettingsArguments(
     Guid Tenant,
     Guid Client,
@@ -15,13 +15,13 @@ public sealed record SettingsArguments(
 /// <summary><c>install</c>, without the word itself. Settings and <see cref="Overwrite"/> are taken together or
 /// not at all, so <see cref="Overwrite"/> without settings is an error rather than a silent no-op.
 /// <see cref="FromInstaller"/> marks the install the lorvibex installer performs: the settings are the file's, any
-/// other switches are ignored, and <c>--overwrite</c> is refused (Fordgateway.md 19.2).</summary>
+/// other switches are ignored, and <c>--overwrite</c> is refused.</summary>
 public sealed record InstallRequest(
     SettingsArguments? Settings,
     bool Overwrite,
     bool FromInstaller = false);
 
-/// <summary>Reads <c>install</c>'s command line (Fordgateway.md 19.2). Every problem is collected, so one run
+/// <summary>Reads <c>install</c>'s command line. Every problem is collected, so one run
 /// names all of them: <c>install --share a --clientid x</c> reports the unknown switch, the missing tenant and
 /// the missing group together.</summary>
 public static class InstallArguments
@@ -38,7 +38,7 @@ public static class InstallArguments
     private const string Overwrite        = "--overwrite";
     public const string FromInstaller     = "--from-installer";
 
-    /// <summary>The windows event log id for a completed install (Fordgateway.md 19.3.12).</summary>
+    /// <summary>The windows event log id for a completed install.</summary>
     public const int FromInstallerEventId = 1101;
 
     public static readonly Guid ProductionClient = new("11111111-1111-1111-1111-111111111111");
@@ -170,7 +170,7 @@ public static class InstallArguments
     }
 
     /// <summary><c>\\server\share</c>, alone for <see cref="Share"/> and <see cref="WritableShare"/>: read-write
-    /// for owners and members (Fordgateway.md 20.2). Optionally followed by the folder behind it: <c>=D:\folder</c>.</summary>
+    /// for owners and members. Optionally followed by the folder behind it: <c>=D:\folder</c>.</summary>
     private static void ReadShare(string name, string value, List<ShareArgument> shares, List<string> problems)
     {
         // The value is split at the first '=': "\\srv\data=D:\data" gives the share "\\srv\data"

@@ -2,9 +2,9 @@ using System.Text.Json;
 
 namespace Lanromex;
 
-/// <summary>Everything the installer decides, behind <see cref="IMachine"/>. The service runs as <c>LocalSystem</c>
-/// (19.3.5, resolved 28.3), so this must run elevated; the writes into <c>%ProgramFiles%</c> and the registration
-/// are the proof that it is (Fordgateway.md 21).</summary>
+/// <summary>Everything the installer decides, behind <see cref="IMachine"/>. The service runs as <c>LocalSystem</c>,
+/// so this must run elevated; the writes into <c>%ProgramFiles%</c> and the registration
+/// are the proof that it is.</summary>
 public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWriter output)
 {
     public const string ServiceName = "lorvibex On-Premises Gateway";
@@ -25,8 +25,8 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
             return Refuse("Installing needs administrator rights: run this from an elevated prompt (Run as administrator). Nothing was changed.");
         }
 
-        // the gateway impersonates users; a domain controller must never do that (11.2/24.5), and the client does
-        // not tolerate one in the process chain (16.7) — refuse, however the install was started
+        // the gateway impersonates users; a domain controller must never do that, and the client does
+        // not tolerate one in the process chain — refuse, however the install was started
         if (machine.ProductType == DomainController)
         {
             return Refuse("This machine is a domain controller. The gateway must never run on one: it acts for users, and nothing may do that from a domain controller. Nothing was changed.");
@@ -39,7 +39,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         }
 
         // a program folder the local account above the service could edit hands that account this machine once the
-        // wizard has run as SYSTEM (19.3.10); refused up front, however the install was started
+        // wizard has run as SYSTEM; refused up front, however the install was started
         if (ProgramFolderRule.Problem(machine, "install") is { } folderProblem)
         {
             return Refuse(folderProblem + " Nothing was changed.");
@@ -50,14 +50,14 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         // A service of this name that runs this same program is reused, not refused.
         if (registered is not null && !RunsProgram(registered, program))
         {
-            // never point a service that already exists at a different program (19.3.7)
+            // never point a service that already exists at a different program
             return Refuse($"A service named '{ServiceName}' is already registered and runs {registered}. Remove it first: run 'lorvibex-gateway uninstall' in that folder. {Unchanged}");
         }
 
-        // the note is about the install in hand: only the installer's install records the updater's variant (19.3.12)
+        // the note is about the install in hand: only the installer's install records the updater's variant
         var note = request.FromInstaller ? InstallNote.Begin(machine, updates) : null;
 
-        // the package places the settings file itself (19.3.12): there is nothing to write, or decide, and an
+        // the package places the settings file itself: there is nothing to write, or decide, and an
         // existing file is kept, so update, uninstall and re-install keep what was installed
         if (request is { FromInstaller: true, Settings: not null } && machine.HasSettings)
         {
@@ -82,7 +82,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
 
             try
             {
-                // holds foreign shortcuts out of the settings (19.3.11/28.7), atomically (28.4):
+                // holds foreign shortcuts out of the settings, atomically:
                 // without --overwrite an existing file is never clobbered, and a same-name install is not refused
                 machine.WriteSettings(settings, request.Overwrite);
             }
@@ -96,7 +96,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         else if (!machine.HasSettings)
         {
             // an installer package without the settings application files: the lorvibex files are there, the
-            // settings come from the lorvibex API later (19.3.12, resolved 28.6)
+            // settings come from the lorvibex API later
             if (request.FromInstaller)
             {
                 output.WriteLine($"The gateway's files are in place. There are no settings yet, so no service was registered. In {machine.ProgramFolder}, run: lorvibex-gateway install --tenant <tenant id> --group <AD group> --share \\\\server\\share");
@@ -121,7 +121,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
             return Refuse($"{exception.Message}{Environment.NewLine}The service was not {(registered is null ? "registered" : "restarted")}.");
         }
 
-        // backed out after a failure (19.3.12): never what the machine had before, never a machine without the gateway
+        // backed out after a failure: never what the machine had before, never a machine without the gateway
         var starter = new ServiceStarter(machine, note);
         if (starter.Start(program, registered, request.FromInstaller) is { } error)
         {
@@ -129,10 +129,10 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         }
 
         output.WriteLine($"The service '{ServiceName}' is running.");
-        // the installer's install offers unattended updates (28.1), silently: the files, the settings and the
-        // service are already in place, so a failed registration is reported, not fatal (Fordgateway.md 19.3.12)
+        // the installer's install offers unattended updates, silently: the files, the settings and the
+        // service are already in place, so a failed registration is reported, not fatal
         UpdateTaskSetup.Register(machine, updates, settingsFile, request.FromInstaller, note, output);
-        // the come-in in a confirmation box, where the package request is going to ask for it (19.3.12): from here
+        // the come-in in a confirmation box, where the package request is going to ask for it: from here
         // on there is no console to write it to
         InstallReport.Write(output, settingsFile, machine, askDirectory: !request.FromInstaller);
         return 0;
@@ -188,7 +188,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
     }
 
     /// <summary>The folder behind a share: the one <c>install</c> was given, or — for a share this machine itself
-    /// is named in — the one Windows knows, which stops the gateway's check (22.3) arguing with what the
+    /// is named in — the one Windows knows, which stops the gateway's check arguing with what the
     /// installer wrote. A share on another machine that is not given is left for the gateway to resolve.</summary>
     private string? FolderBehind(ShareArgument share, List<string> problems)
     {
@@ -214,7 +214,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
         return folder;
     }
 
-    /// <summary>The executable the installer writes the service's image path to, and that a same-name install (19.3.7)
+    /// <summary>The executable the installer writes the service's image path to, and that a same-name install
     /// must match before it is overwritten, as given after the program in the registered value.</summary>
     public static bool RunsProgram(string registered, string programPath)
     {
@@ -234,7 +234,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
     }
 
     /// <summary>Every folder level below the program folder, the program folder's own level first — what a test
-    /// run (19.4.3) has to be able to look at, to open the same files the service uses. That includes
+    /// run has to be able to look at, to open the same files the service uses. That includes
     /// the folders the installer just created, which do not exist at the time such a list is taken.</summary>
     public static IEnumerable<string> Chain(string folder, string root)
     {
@@ -248,7 +248,7 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
     }
 
     /// <summary>Whether <paramref name="folder"/> is below <paramref name="root"/> — what a folder has to be for the
-    /// gateway to be allowed to open it (22.1.6), so one under the program folder is not even asked about (19.3.9).</summary>
+    /// gateway to be allowed to open it, so one under the program folder is not even asked about.</summary>
     public static bool IsBelow(string folder, string root)
     {
         var prefix = root.TrimEnd('\\') + '\\';
@@ -267,8 +267,8 @@ public sealed class Installer(IMachine machine, IUpdateMachine updates, TextWrit
     }
 }
 
-/// <summary>What the installer wrote, so an update it cannot continue (19.3.12) and an uninstall it did not
-/// perform (28.7) are told apart, and so <c>uninstall</c> takes back exactly what it put: the service at once, the
+/// <summary>What the installer wrote, so an update it cannot continue and an uninstall it did not
+/// perform are told apart, and so <c>uninstall</c> takes back exactly what it put: the service at once, the
 /// task first and the folder last — a loose task action would start the gateway against a missing executable.</summary>
 public sealed class InstallNote
 {
@@ -314,7 +314,7 @@ public sealed class InstallNote
     public void ServiceStarting() => Change(entry with { Started = true });
     public void UpdateTaskCreated() => Change(entry with { UpdateTask = true });
 
-    /// <summary><c>uninstall</c> (Fordgateway.md 28.7): what is left stops pretending that the gateway is installed.</summary>
+    /// <summary><c>uninstall</c>: what is left stops pretending that the gateway is installed.</summary>
     public void ServiceRemoved()
     {
         try
@@ -324,7 +324,7 @@ public sealed class InstallNote
         }
         catch (Exception)
         {
-            // the service is gone; a note that stayed cannot put it back (19.3.12)
+            // the service is gone; a note that stayed cannot put it back
         }
     }
 
