@@ -132,7 +132,7 @@ public sealed class DmsHttp : IDmsRequests
     }
 }
 
-/// <summary>What one request needs to talk to a node: where it is, what to say, and how to read what came back.</summary>
+/// <summary>What one relayed call needs to reach the DMS: where it is, what to say, and how to read what came back.</summary>
 public sealed record DmsCall(
     string Url,
     string Action,

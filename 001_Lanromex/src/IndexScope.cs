@@ -1,13 +1,13 @@
 /*
- * Translates the file: URLs of indexing events into paths inside one share's granted folder, and
- * gives the root URL those events come under. Both work from the same location, stored without
+ * Translates the file: URLs of search index hits into paths inside one share's granted folder, and
+ * gives the root URL those hits come under. Both work from the same location, stored without
  * leading or trailing slashes. ToPath accepts a URL only below that root and rebuilds it segment
  * by segment through the folder's Child, so each segment passes the folder's own checks.
  */
 namespace Lanromex;
 
 /// <summary>
-/// Maps the file: URLs of catalog indexing events back to paths inside a share's granted folder, and gives the backend root URL those events arrive under.
+/// Maps the file: URLs of search index hits back to paths inside a share's granted folder, and gives the root URL the index knows the folder under.
 /// </summary>
 public sealed class IndexScope
 {
@@ -28,10 +28,10 @@ public sealed class IndexScope
         this.location = location.Trim('/');
     }
 
-    /// <summary>The backend root URL events arrive under: the location with the file: scheme.</summary>
+    /// <summary>The root URL the index knows the folder under: the location with the file: scheme.</summary>
     public string Url => Machine is null ? Scheme + location + (location[^1] is ':' ? "/" : "") : "file://" + location;
 
-    /// <summary>Where an event's URL points, or null when it is not below the backend root. The comparison is case-insensitive like Windows paths.</summary>
+    /// <summary>Where a hit's URL points, or null when it is not below the root. The comparison is case-insensitive like Windows paths.</summary>
     public SharePath? ToPath(string url)
     {
         if (!url.StartsWith(Scheme, StringComparison.OrdinalIgnoreCase))

@@ -1,5 +1,5 @@
 /*
- * Describes the JSON frames exchanged with assistants: an incoming command with optional
+ * Describes the JSON frames exchanged with lorvibex: an incoming command with optional
  * per-command arguments, listing entries, and a result frame whose Outcome string picks which
  * optional fields are set. ResultFrame's static factories build each outcome. Listed keeps a
  * listing within a 512 KiB cap, measured by Wire.ByteCount under the "result" name, by searching
@@ -8,7 +8,7 @@
 namespace Lanromex;
 
 /// <summary>
-/// A command frame received from an assistant: an id, the
+/// A command frame received from lorvibex: an id, the
 /// trust token, the command, and its per-command arguments.
 /// </summary>
 public sealed record CommandFrame(
