@@ -209,7 +209,7 @@ internal sealed class WindowsMachine : IMachine
         return view?.GetValue(share) as string[];
     }
 
-    /// <summary>The service registration currently on the node, if any. Not proof the program
+    /// <summary>The service registration currently on this machine, if any. Not proof the program
     /// there is the program running.</summary>
     public string? RegisteredService()
     {
